@@ -64,7 +64,7 @@ namespace DocumentDB.Tests
         }
 
         [Fact]
-        public async Task Delete_ById_DeleteManyInBatches_AndDeleteAll()
+        public async Task AddAsyncInBatches_Delete_DeleteManyInBatches_AndDeleteAll()
         {
             var tokens = Tokens(1205);
             await _repository.AddAsync(tokens);
@@ -108,12 +108,10 @@ namespace DocumentDB.Tests
         }
 
         [Fact]
-        public async Task AddAsync_InBatches_AndWriteAsync()
+        public async Task WriteAsync_InsertsReplacesAndDeletes()
         {
-            var tokens = Tokens(2100);
+            var tokens = Tokens(3);
             await _repository.AddAsync(tokens);
-            Assert.Equal(2100, await _repository.CountAsync());
-            Assert.Equal(2100, tokens.Select(token => token.Id).Distinct().Count());
 
             await _repository.WriteAsync(new List<WriteModel<Crypto>>
             {
@@ -122,10 +120,8 @@ namespace DocumentDB.Tests
                 new DeleteOneModel<Crypto>(Builders<Crypto>.Filter.Eq(crypto => crypto.Id, tokens[1].Id))
             }, true);
 
-            Assert.Equal(2100, await _repository.CountAsync());
+            Assert.Equal(new[] { "replaced", "2", "new" }, TokenIds(await _repository.GetAllAsync()));
             Assert.Equal("replaced", _repository.Find(tokens[0].Id).TokenId);
-            Assert.Null(_repository.Find(tokens[1].Id));
-            Assert.NotNull(await _repository.FirstOrDefaultAsync(crypto => crypto.TokenId == "new"));
         }
 
         [Fact]
