@@ -284,9 +284,9 @@ namespace WelbeRex.Core.Infrastructure.DocumentDB.Repositories
 
         private static FilterDefinition<Crypto> AddSearchFilter(GetOwnerCollectionModel model, FilterDefinition<Crypto> cryptoFilter)
         {
-            // The search applies only when there is non-blank text and a list of attributes to
-            // search in.
-            if (string.IsNullOrWhiteSpace(model.SearchQuery) || model.Attributes == null)
+            // The search applies only when there is non-blank text and a non-empty list of
+            // attributes to search in.
+            if (string.IsNullOrWhiteSpace(model.SearchQuery) || model.Attributes == null || model.Attributes.Count == 0)
             {
                 return cryptoFilter;
             }

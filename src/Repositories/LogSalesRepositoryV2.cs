@@ -146,8 +146,7 @@ namespace WelbeRex.Core.Infrastructure.DocumentDB.Repositories
             var addresses = excludedAddresses as string[] ?? excludedAddresses.ToArray();
             if (addresses.Any())
             {
-                // AddDateLtFilter has already run, so the filter passed here is not Empty and both
-                // exclusions are ANDed onto it.
+                // Both exclusions are ANDed onto the filter built so far.
                 filter = AddSellerAndBuyerExcludeAddressFilter(addresses, filter);
             }
             filter = AddDateGteLteFilter(startAt, endAt, filter);
@@ -255,7 +254,7 @@ namespace WelbeRex.Core.Infrastructure.DocumentDB.Repositories
                 Builders<LogSale>.Filter.Nin(sale => sale.Seller, excludeAddress);
 
             salesFilter = salesFilter == FilterDefinition<LogSale>.Empty
-                ? salesFilter
+                ? sellerFilter
                 : Builders<LogSale>.Filter.And(salesFilter, sellerFilter);
 
             FilterDefinition<LogSale> buyerFilter =
@@ -268,10 +267,16 @@ namespace WelbeRex.Core.Infrastructure.DocumentDB.Repositories
 
         /// <summary>
         /// Keeps sales strictly older than offsetAt. Since GetLastAsync sorts newest first, passing
-        /// the TimeStamp of the previous page's last sale returns the next page.
+        /// the TimeStamp of the previous page's last sale returns the next page; a null offsetAt,
+        /// as for the first page, adds nothing.
         /// </summary>
         private static FilterDefinition<LogSale> AddDateLtFilter(DateTime? offsetAt, FilterDefinition<LogSale> salesFilter)
         {
+            if (!offsetAt.HasValue)
+            {
+                return salesFilter;
+            }
+
             FilterDefinition<LogSale> filter = Builders<LogSale>.Filter.Lt(sale => sale.TimeStamp, offsetAt);
 
             salesFilter = salesFilter == FilterDefinition<LogSale>.Empty

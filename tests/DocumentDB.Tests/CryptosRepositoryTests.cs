@@ -141,6 +141,8 @@ namespace DocumentDB.Tests
             model.SearchQuery = "gr";
             Assert.Equal(new[] { "6", "5" }, TokenIds(await _cryptos.GetOwnerCollectionAsync(model)));
             Assert.Equal(2, await _cryptos.CountAsync(model));
+            model.Attributes.Clear();
+            Assert.Equal(6, TokenIds(await _cryptos.GetOwnerCollectionAsync(model)).Length);
         }
     }
 }

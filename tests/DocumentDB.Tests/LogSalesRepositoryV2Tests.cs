@@ -73,6 +73,8 @@ namespace DocumentDB.Tests
             var later = Day.AddDays(10);
 
             Assert.Equal(new[] { "D", "C", "B" }, Names(await _sales.GetLastAsync(3, later, Contract, new string[0])));
+            // The first page has no offset; the exclusions still hold when they are the first condition.
+            Assert.Equal(new[] { "D", "C", "B", "G", "A", "H" }, Names(await _sales.GetLastAsync(10, null, null, Banned)));
             Assert.Equal(new[] { "B", "A", "H" }, Names(await _sales.GetLastAsync(10, Day.AddDays(1).AddSeconds(-0.5), Contract, Banned)));
             // An endAt at midnight covers that whole day.
             Assert.Equal(new[] { "C", "B", "G", "A" }, Names(await _sales.GetLastAsync(10, later, null, Banned, Day, Day)));
