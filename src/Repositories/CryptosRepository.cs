@@ -46,10 +46,9 @@ namespace WelbeRex.Core.Infrastructure.DocumentDB.Repositories
                 filters.AddRange(attributeFilters);
             }
 
-            var filter = Collection.Find(Builders<Crypto>.Filter.And(filters))
+            return Collection.Find(Builders<Crypto>.Filter.And(filters))
                 .Skip(offset)
-                .Limit(limit);
-                return filter
+                .Limit(limit)
                 .ToListAsync();
         }
 
@@ -82,10 +81,10 @@ namespace WelbeRex.Core.Infrastructure.DocumentDB.Repositories
         /// </summary>
         public Task<List<Crypto>> GetAsync(List<string> contractAddresses, DateTime fromDate, DateTime toDate)
         {
-            var dateFilter = Builders<Crypto>.Filter.Gte(sale => sale.MintedTimeStamp, fromDate);
-            var dateFilter2 = Builders<Crypto>.Filter.Lt(sale => sale.MintedTimeStamp, toDate);
-            var dateFilters = Builders<Crypto>.Filter.And(dateFilter,dateFilter2);
-            var filter = AddContractAddressFilter(contractAddresses, dateFilters);
+            var fromDateFilter = Builders<Crypto>.Filter.Gte(crypto => crypto.MintedTimeStamp, fromDate);
+            var toDateFilter = Builders<Crypto>.Filter.Lt(crypto => crypto.MintedTimeStamp, toDate);
+            var dateFilter = Builders<Crypto>.Filter.And(fromDateFilter,toDateFilter);
+            var filter = AddContractAddressFilter(contractAddresses, dateFilter);
             return Collection.Find(filter).ToListAsync();
         }
 
@@ -100,15 +99,15 @@ namespace WelbeRex.Core.Infrastructure.DocumentDB.Repositories
         {
             var filter = Builders<Crypto>.Filter.In(crypto => crypto.Address, addresses);
              var replacements = attributes.ToDictionary(s => s, s => "$Attributes." + s);
-            var idFilter = new BsonDocument("_id", new BsonDocument(replacements));
+            var group = new BsonDocument("_id", new BsonDocument(replacements));
 
             var attributeDict = attributes.ToDictionary(s => s, s => "$_id." + s);
-            var idAttributeFilter = new BsonDocument(attributeDict);
-            idAttributeFilter.Add(new BsonElement("_id", false));
+            var project = new BsonDocument(attributeDict);
+            project.Add(new BsonElement("_id", false));
 
             return Collection.Aggregate().Match(filter)
-            .Group(idFilter)
-            .Project<Dictionary<string,string>>(idAttributeFilter)
+            .Group(group)
+            .Project<Dictionary<string,string>>(project)
             .ToListAsync();
 
 
@@ -130,15 +129,15 @@ namespace WelbeRex.Core.Infrastructure.DocumentDB.Repositories
             var filter = Builders<Crypto>.Filter.And(filters);
 
             var replacements = attributes.ToDictionary(s => s, s => "$Attributes." + s);
-            var idFilter = new BsonDocument("_id", new BsonDocument(replacements));
+            var group = new BsonDocument("_id", new BsonDocument(replacements));
 
             var attributeDict = attributes.ToDictionary(s => s, s => "$_id." + s);
-            var idAttributeFilter = new BsonDocument(attributeDict);
-            idAttributeFilter.Add(new BsonElement("_id", false));
+            var project = new BsonDocument(attributeDict);
+            project.Add(new BsonElement("_id", false));
 
             return Collection.Aggregate().Match(filter)
-            .Group(idFilter)
-            .Project<Dictionary<string, string>>(idAttributeFilter)
+            .Group(group)
+            .Project<Dictionary<string, string>>(project)
             .ToListAsync();
         }
 
@@ -164,15 +163,15 @@ namespace WelbeRex.Core.Infrastructure.DocumentDB.Repositories
             var filter = Builders<Crypto>.Filter.And(filters);
 
             var replacements = attributes.ToDictionary(s => s, s => "$Attributes." + s);
-            var idFilter = new BsonDocument("_id", new BsonDocument(replacements));
+            var group = new BsonDocument("_id", new BsonDocument(replacements));
 
             var attributeDict = attributes.ToDictionary(s => s, s => "$_id." + s);
-            var idAttributeFilter = new BsonDocument(attributeDict);
-            idAttributeFilter.Add(new BsonElement("_id", false));
+            var project = new BsonDocument(attributeDict);
+            project.Add(new BsonElement("_id", false));
 
             return Collection.Aggregate().Match(filter)
-            .Group(idFilter)
-            .Project<Dictionary<string, string>>(idAttributeFilter)
+            .Group(group)
+            .Project<Dictionary<string, string>>(project)
             .ToListAsync();
         }
 
