@@ -72,8 +72,8 @@ namespace WelbeRex.Core.Infrastructure.DocumentDB.Repositories
             // ownerProperty groups on.
             filter = Builders<LogSale>.Filter.And(
                 filter,
-                Builders<LogSale>.Filter.Nin(property => property.Buyer, excludeOwners),
-                Builders<LogSale>.Filter.Nin(property => property.Seller, excludeOwners)
+                Builders<LogSale>.Filter.Nin(sale => sale.Buyer, excludeOwners),
+                Builders<LogSale>.Filter.Nin(sale => sale.Seller, excludeOwners)
             );
 
             // ownerProperty: use Buyer or Seller
@@ -187,11 +187,11 @@ namespace WelbeRex.Core.Infrastructure.DocumentDB.Repositories
             foreach (KeyValuePair<string, string> keyValuePair in attributes)
             {
                 var propKey = "Tokens.Attributes." + keyValuePair.Key;
-                var builder = Builders<LogSale>.Filter.Eq(propKey, keyValuePair.Value);
+                var filter = Builders<LogSale>.Filter.Eq(propKey, keyValuePair.Value);
 
                 attributeFilter = attributeFilter == null
-                    ? builder
-                    : Builders<LogSale>.Filter.And(attributeFilter, builder);
+                    ? filter
+                    : Builders<LogSale>.Filter.And(attributeFilter, filter);
             }
 
             // When nothing was built before, the attribute filter stands alone rather than being
